@@ -13,7 +13,6 @@ namespace MovieFinder.ExtendedSolutions
         /// </summary>
         public static string CleanString(string value)
         {
-            if (string.IsNullOrEmpty(value)) return value;
             return whiteSpaceRegex.Replace(HttpUtility.HtmlDecode(value), " ").Trim();
         }
 
