@@ -1,4 +1,3 @@
-using MovieFinder.ExtendedSolutions;
 using Xunit;
 
 namespace MovieFinder.ExtendedSolutions.Tests
