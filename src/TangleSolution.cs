@@ -8,10 +8,10 @@ namespace MovieFinder.ExtendedSolutions
     public class TangleSolution : IExtendedSiteSolution
     {
         /// <summary>
-        /// Everything after v= up to whitespace is the id; it is lowercased before building the
-        /// config URL.
+        /// Everything after v= up to the next &amp; or the end is the id; it is lowercased before
+        /// building the config URL.
         /// </summary>
-        private static readonly Regex idRegex = new Regex(@"v=(\S+)(?:$|&)",RegexOptions.Compiled);
+        private static readonly Regex idRegex = new Regex(@"v=(\S+?)(?:$|&)",RegexOptions.Compiled);
         private static readonly Regex titleRegex = new Regex(@"<meta\s+?property=""og:title""\s+?content=""(.+?)""\s*?/>",RegexOptions.Compiled|RegexOptions.Singleline);
         private static readonly Regex descriptionRegex = new Regex(@"<meta\s+?property=""og:description""\s+?content=""(.+?)""\s*?/>", RegexOptions.Compiled | RegexOptions.Singleline);
 

@@ -110,7 +110,7 @@ namespace MovieFinder.ExtendedSolutions.Tests
         public void TangleReadsTheConfigFileAndCleansTheOpenGraphText()
         {
             var page = "<meta property=\"og:title\" content=\"Psalm 23 &amp;\r\n   Hymn\" /><meta property=\"og:description\" content=\"Sung  live\" />";
-            var movie = new TangleSolution().GetMovie("http://www.tangle.com/view_video?v=PS23HYMN", page, false);
+            var movie = new TangleSolution().GetMovie("http://www.tangle.com/view_video?v=PS23HYMN&feature=related", page, false);
             Assert.Equal("http://cdn.stand-in.test/godtube/ps23hymn.flv", movie.MovieUrl);
             Assert.Equal("Psalm 23 & Hymn", movie.Name);
             Assert.Equal("Sung live", movie.Description);
