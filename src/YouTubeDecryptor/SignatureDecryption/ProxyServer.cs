@@ -73,7 +73,8 @@ namespace MovieFinder.ExtendedSolutions.YouTubeDecryptor.SignatureDecryption
 
         /// <summary>
         /// Reads until the socket stays idle for one second (Poll is in microseconds) or the peer
-        /// closes it. The first Receive blocks even if the first poll times out.
+        /// closes it. The first Receive blocks even if the first poll times out, and what it gets is
+        /// kept.
         /// </summary>
         private static byte[] ReadToEnd(Socket mySocket)
         {
@@ -82,6 +83,7 @@ namespace MovieFinder.ExtendedSolutions.YouTubeDecryptor.SignatureDecryption
             {
                 bool isSelect = mySocket.Poll(1000000, SelectMode.SelectRead);
                 int bytesReceived = mySocket.Receive(buffer1, mySocket.ReceiveBufferSize, SocketFlags.None);
+                isSelect = true;
                 while (isSelect && bytesReceived > 0)
                 {
                     buffer.Write(buffer1, 0, bytesReceived);
@@ -94,7 +96,7 @@ namespace MovieFinder.ExtendedSolutions.YouTubeDecryptor.SignatureDecryption
 
         /// <summary>
         /// Throws when the request line holds no absolute http URL; the general catch in Loop then
-        /// rethrows it unless a stop was requested.
+        /// ends the loop.
         /// </summary>
         private static string GetUrl(string headerLine)
         {
@@ -187,8 +189,8 @@ namespace MovieFinder.ExtendedSolutions.YouTubeDecryptor.SignatureDecryption
                 }
                 catch (System.Exception ex)
                 {
-                    // Other exceptions end the thread unless a stop is already under way.
-                    if (!_cancellationRequested) throw;
+                    // Other exceptions end the loop, which stops the listener.
+                    break;
                 }
             }
             listener.Stop();
