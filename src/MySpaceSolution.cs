@@ -38,7 +38,10 @@ namespace MovieFinder.ExtendedSolutions
                     : "http://mediaservices.myspace.com/services/";
                 HttpWebRequest request =(HttpWebRequest) WebRequest.Create(host + "rss.ashx?cb=&type=video&videoID=" + id);
                 request.AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate;
-                xmlDoc.Load(request.GetResponse().GetResponseStream());
+                using (WebResponse response = request.GetResponse())
+                {
+                    xmlDoc.Load(response.GetResponseStream());
+                }
                 // Indexing an empty node list gives null, so a missing element falls through to
                 // the null checks below.
                 XmlNode mediaNode = xmlDoc.GetElementsByTagName("media:content")[0];

@@ -59,11 +59,17 @@ namespace MovieFinder.ExtendedSolutions
 
                 HttpWebRequest request = (HttpWebRequest)WebRequest.Create("http://www.spike.com/ui/xml/mediaplayer/mediagen.groovy?videoId=" + id);
                 request.AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate;
-                mediaIdentifierXml.Load(request.GetResponse().GetResponseStream());
+                using (WebResponse response = request.GetResponse())
+                {
+                    mediaIdentifierXml.Load(response.GetResponseStream());
+                }
 
                 request = (HttpWebRequest)WebRequest.Create("http://www.spike.com/ui/xml/mediaplayer/config.groovy?ifilmId=" + id);
                 request.AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate;
-                configIdentifierXml.Load(request.GetResponse().GetResponseStream());
+                using (WebResponse response = request.GetResponse())
+                {
+                    configIdentifierXml.Load(response.GetResponseStream());
+                }
 
                 // Uses the first rendition only.
                 movie.MovieUrl = mediaIdentifierXml.GetElementsByTagName("video")[0]["item"]["rendition"]["src"].InnerText;

@@ -26,7 +26,10 @@ namespace MovieFinder.ExtendedSolutions
             request.AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate;
             // No try here: network or XML errors propagate to the caller instead of returning
             // null.
-            configDoc.Load(request.GetResponse().GetResponseStream());
+            using (var response = request.GetResponse())
+            {
+                configDoc.Load(response.GetResponseStream());
+            }
             var result = new Movie();
             // Throws if the config has no file element.
             result.MovieUrl = configDoc.GetElementsByTagName("file")[0].InnerText;

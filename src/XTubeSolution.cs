@@ -47,6 +47,7 @@ namespace MovieFinder.ExtendedSolutions
                 requestWriter.Close();
                 StreamReader responseReader = new StreamReader(request.GetResponse().GetResponseStream());
                 string responseBody = responseReader.ReadToEnd();
+                responseReader.Close();
 
                 // filename runs up to the next & or the end of the response.
                 string fileName = new Regex("filename=(.+?)(?:&|$)").Match(responseBody).Groups[1].Value;
