@@ -72,7 +72,7 @@ namespace MovieFinder.ExtendedSolutions
             try
             {
                 // A missing title leaves "Unknown" in place.
-                result.Name = (string)jobj["video"]["title"];
+                result.Name = (string)jobj["video"]["title"] ?? "Unknown";
             }
             catch
             {
