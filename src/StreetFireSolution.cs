@@ -22,9 +22,9 @@ namespace MovieFinder.ExtendedSolutions
         }
 
         /// <summary>
-        /// Asks the player data handler for the clip. The video value and page URL are inserted
-        /// unescaped into a percent-encoded object literal (%20 is a space, %27 a quote). Returns
-        /// null on an empty value or any failure.
+        /// Asks the player data handler for the clip. The video value is inserted unescaped and the
+        /// page URL escaped into a percent-encoded object literal (%20 is a space, %27 a quote).
+        /// Returns null on an empty value or any failure.
         /// </summary>
         public Movie GenerateMovie(string video,string url)
         {
@@ -36,7 +36,7 @@ namespace MovieFinder.ExtendedSolutions
                 Movie movie = new Movie();
                 string getDataUrl = "http://videos.streetfire.net/handlers/SFAsysPlayer_GetData.ashx" +
                                       "?playerinfo={%20id:%27null%27,%20mode:%27stdvideo_from_id%27,%20note:%27true%27,%20pno:%27-1%27,%20cfg:%274482%27,%20playlistid:%27-1%27,%20" +
-                                      "video:%27" + video + "%27,%20album:%27null%27,%20photo:%27null%27,%20overlay:%27null%27,%20conurl:%27"+url+"%27,%20condomain:%27"+url+"%27,%20watchedlist:%27%27%20}";
+                                      "video:%27" + video + "%27,%20album:%27null%27,%20photo:%27null%27,%20overlay:%27null%27,%20conurl:%27"+Uri.EscapeDataString(url)+"%27,%20condomain:%27"+Uri.EscapeDataString(url)+"%27,%20watchedlist:%27%27%20}";
                 XmlDocument xmlDoc = new XmlDocument();
                 HttpWebRequest request = (HttpWebRequest)WebRequest.Create(getDataUrl);
                 request.AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate;
