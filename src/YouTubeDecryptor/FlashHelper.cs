@@ -23,9 +23,9 @@ namespace MovieFinder.ExtendedSolutions.YouTubeDecryptor
         /// Packs x into the low 16 bits and y into the high 16 bits. For example, (10, 20) gives 20
         /// &lt;&lt; 16 | 10 = 1310730.
         /// </summary>
-        static int MakeLParam(int p, int p2)
+        static int MakeLParam(int x, int y)
         {
-            return ((p2 << 16) | (p & 0xFFFF));
+            return ((y << 16) | (x & 0xFFFF));
         }
 
         /// <summary>
@@ -34,11 +34,10 @@ namespace MovieFinder.ExtendedSolutions.YouTubeDecryptor
         /// </summary>
         static IntPtr GetFlash(WebBrowser webBrowser)
         {
-            var h1 = FindWindowEx(webBrowser.Handle, IntPtr.Zero, "Shell Embedding", IntPtr.Zero);
-            var h2 = FindWindowEx(h1, IntPtr.Zero, "Shell DocObject View", IntPtr.Zero);
-            var h3 = FindWindowEx(h2, IntPtr.Zero, "Internet Explorer_Server", IntPtr.Zero);
-            var h4 = FindWindowEx(h3, IntPtr.Zero, "MacromediaFlashPlayerActiveX", IntPtr.Zero);
-            return h4;
+            var shellEmbedding = FindWindowEx(webBrowser.Handle, IntPtr.Zero, "Shell Embedding", IntPtr.Zero);
+            var docObjectView = FindWindowEx(shellEmbedding, IntPtr.Zero, "Shell DocObject View", IntPtr.Zero);
+            var explorerServer = FindWindowEx(docObjectView, IntPtr.Zero, "Internet Explorer_Server", IntPtr.Zero);
+            return FindWindowEx(explorerServer, IntPtr.Zero, "MacromediaFlashPlayerActiveX", IntPtr.Zero);
         }
 
         /// <summary>
@@ -48,10 +47,10 @@ namespace MovieFinder.ExtendedSolutions.YouTubeDecryptor
         public static bool TryClick(WebBrowser webBrowser,Point position)
         {
             if (webBrowser == null) throw new ArgumentNullException("webBrowser");
-            var h4 = GetFlash(webBrowser);
-            if (h4 == IntPtr.Zero) return false;
-            PostMessage(h4, (uint)WMessages.WM_LBUTTONDOWN, 0, MakeLParam(position.X, position.Y));
-            PostMessage(h4, (uint)WMessages.WM_LBUTTONUP, 0, MakeLParam(position.X, position.Y));
+            var flash = GetFlash(webBrowser);
+            if (flash == IntPtr.Zero) return false;
+            PostMessage(flash, (uint)WMessages.WM_LBUTTONDOWN, 0, MakeLParam(position.X, position.Y));
+            PostMessage(flash, (uint)WMessages.WM_LBUTTONUP, 0, MakeLParam(position.X, position.Y));
             return true;
         }
     }
