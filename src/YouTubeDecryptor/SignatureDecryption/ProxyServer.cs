@@ -51,18 +51,18 @@ namespace MovieFinder.ExtendedSolutions.YouTubeDecryptor.SignatureDecryption
             {
                 _cancellationRequested = true;
             }
-            var now = DateTimeOffset.UtcNow;
-            var endTime = TimeSpan.FromSeconds(20);
+            var startTime = DateTimeOffset.UtcNow;
+            var timeout = TimeSpan.FromSeconds(20);
             while (true)
             {
                 lock(_lock)
                 {
                     if (_isCancelled) return;
                 }
-                if (now.Add(endTime) <= DateTimeOffset.UtcNow)
+                if (startTime.Add(timeout) <= DateTimeOffset.UtcNow)
                 {
                     _thread.Abort();
-                    _thread.Join(endTime);
+                    _thread.Join(timeout);
                     return;
                 }
                 Thread.Sleep(20);
@@ -78,17 +78,17 @@ namespace MovieFinder.ExtendedSolutions.YouTubeDecryptor.SignatureDecryption
         /// </summary>
         private static byte[] ReadToEnd(Socket mySocket)
         {
-            var buffer1 = new byte[mySocket.ReceiveBufferSize];
+            var chunk = new byte[mySocket.ReceiveBufferSize];
             using(var buffer = new System.IO.MemoryStream())
             {
                 bool isSelect = mySocket.Poll(1000000, SelectMode.SelectRead);
-                int bytesReceived = mySocket.Receive(buffer1, mySocket.ReceiveBufferSize, SocketFlags.None);
+                int bytesReceived = mySocket.Receive(chunk, mySocket.ReceiveBufferSize, SocketFlags.None);
                 isSelect = true;
                 while (isSelect && bytesReceived > 0)
                 {
-                    buffer.Write(buffer1, 0, bytesReceived);
+                    buffer.Write(chunk, 0, bytesReceived);
                     isSelect = mySocket.Poll(1000000, SelectMode.SelectRead);
-                    if (isSelect) bytesReceived = mySocket.Receive(buffer1, mySocket.ReceiveBufferSize, SocketFlags.None);
+                    if (isSelect) bytesReceived = mySocket.Receive(chunk, mySocket.ReceiveBufferSize, SocketFlags.None);
                 }
                 return buffer.ToArray();
             }
