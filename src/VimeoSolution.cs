@@ -34,7 +34,7 @@ namespace MovieFinder.ExtendedSolutions
                 request.AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate;
                 request.Accept = "*/*";
 
-                var response =(HttpWebResponse) request.GetResponse();
+                var response = request.GetResponse();
                 var stream = response.GetResponseStream();
                 if(stream == null) return null;
                 using (var reader = new StreamReader(stream))
