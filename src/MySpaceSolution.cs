@@ -12,10 +12,10 @@ namespace MovieFinder.ExtendedSolutions
         {
             // The first run of five or more digits anywhere in the URL is taken as the video id.
             Regex regExp = new Regex(@"\d{5,}");
-            string result = regExp.Match(url).Value;
+            string id = regExp.Match(url).Value;
             // Returns null when the URL holds no such run, so the feed is never requested without
             // an id.
-            return (!string.IsNullOrEmpty(result) ? GenerateMovie(result,pageContent) : null);
+            return (!string.IsNullOrEmpty(id) ? GenerateMovie(id,pageContent) : null);
         }
 
         /// <summary>

@@ -16,24 +16,24 @@ namespace MovieFinder.ExtendedSolutions
                 // Collects the distinct ifilmId values in page order, but only the first is used.
                 Regex regExp = new Regex(@"ifilmId=(\d+)");
                 Match match;
-                List<string> links = new List<string>();
+                List<string> ids = new List<string>();
                 match = regExp.Match(pageContent);
                 while (match.Success)
                 {
-                    if (!links.Contains(match.Groups[1].Value))
+                    if (!ids.Contains(match.Groups[1].Value))
                     {
-                        links.Add(match.Groups[1].Value);
+                        ids.Add(match.Groups[1].Value);
                     }
                     match = match.NextMatch();
                 }
 
                 // No id on the page means no Movie.
-                if (links.Count == 0)
+                if (ids.Count == 0)
                 {
                     return null;
                 }
 
-                string id = links[0];
+                string id = ids[0];
                 return GenerateMovie(id,pageContent);
             }
             catch (Exception ex)
